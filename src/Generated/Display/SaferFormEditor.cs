@@ -111,6 +111,7 @@ namespace SyvoLor.Cms.Display {
                 formData.SelectSingleNode("/*").AppendChild(formData.CreateElement("ErrorState"));
                 formData.SelectSingleNode("/*/ErrorState").InnerText = errorString;
             }
+            _honeypotName = SaferFormEditor.SetHoneypotName(docID, blockID); // the form shown again can be submitted again
             this.TransformBlockData(docID, formData, blockID, block, SaferFormEditor.DisplayState.Restart, transformXslName);
         }
 

@@ -50,6 +50,7 @@ namespace SyvoLor.Cms.WebServices {
                 returnData = CaptchaValidation(docID, displayDocument.SiteIDAsString, form.SelectSingleNode("/*/Captcha"));
                 if (!returnData.status) return returnData;
             }
+            SaferFormEditor.RemoveHoneypotName(docID, blockID); // only now: a wrong captcha answer can be tried again
 
             System.Collections.Generic.Dictionary<string, int> mailFields = FormEditor.BuildMailFields(block.SelectSingleNode("BlockData/Elements/FormEditor/EmailFields"));
 
@@ -102,7 +103,6 @@ namespace SyvoLor.Cms.WebServices {
         private bool ProcessValidate(XmlDocument form, XmlNode block, int docID, int blockID, string honeypotName) {
             if (!(block.SelectSingleNode("BlockData/Elements/FormEditor[SubmitAction!='ajax']") == null && !String.IsNullOrEmpty(honeypotName) && form.SelectSingleNode(String.Format("/Data[cmsForms_{0} and cmsForms_{0}='']", honeypotName)) != null)) return false;
 
-            SaferFormEditor.RemoveHoneypotName(docID, blockID);
             return true;
         }
 
