@@ -40,9 +40,8 @@ namespace SyvoLor.Cms.Display {
         public static void ProcessClientEmail(XmlDocument formData, XmlNode block, int docID) {
             XmlNode formEditor = block.SelectSingleNode("BlockData/Elements/FormEditor");
             string field = Element(formEditor, "ClientEmailField");
-            if (String.IsNullOrEmpty(field) || formData.SelectSingleNode(String.Format("/*/{0}", field)) == null) return;
-            string address = formData.SelectSingleNode(String.Format("/*/{0}", field)).InnerText;
-            if (!String.IsNullOrEmpty(address)) SendMail(Element(formEditor, "EmailAddress"), address, Element(formEditor, "EmailSubject"), formData, docID);
+            XmlNode address = String.IsNullOrEmpty(field) ? null : formData.SelectSingleNode(String.Format("/*/{0}", field));
+            if (address != null && !String.IsNullOrEmpty(address.InnerText)) SendMail(Element(formEditor, "EmailAddress"), address.InnerText, Element(formEditor, "EmailSubject"), formData, docID);
         }
 
         // returns an empty string when the captcha service accepts the answer, else the message for the visitor
