@@ -2,7 +2,6 @@ namespace SyvoLor.Cms.Display {
     using System;
     using System.Web.Hosting;
     using System.Xml;
-    using SyvoLor.Cms.Utilities;
 
     // A document of the site, kept as App_Data/Documents/{DocID}.xml.
     public class DisplayDocument {

@@ -38,11 +38,12 @@ namespace SyvoLor.Cms.Utilities {
             XmlDocument folder = WkstDocumentSupport.GetWorkstationDocInfo(Int32.Parse(folderID));
             if (folder == null || folder.SelectSingleNode("/DocInfo[@DocumentTypeID=20]") == null) return String.Format("folder {0} not found", folderID);
             lock (storeLock) {
-                recID = Directory.GetFiles(WkstDocumentSupport.StorePath, "*.xml").Max(path => Int32.Parse(Path.GetFileNameWithoutExtension(path))) + 1;
+                recID = Directory.GetFiles(WkstDocumentSupport.StorePath, "*.xml").Max(docInfoPath => Int32.Parse(Path.GetFileNameWithoutExtension(docInfoPath))) + 1;
                 string link = String.Format("{0}/{1}/{2}", folder.SelectSingleNode("/DocInfo/LinkParameter").InnerText.TrimEnd('/'), recID, Path.GetFileName(file.FileName));
+                string path = HostingEnvironment.MapPath("~" + link);
                 try {
-                    Directory.CreateDirectory(Path.GetDirectoryName(HostingEnvironment.MapPath("~" + link)));
-                    file.SaveAs(HostingEnvironment.MapPath("~" + link));
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    file.SaveAs(path);
                 } catch (IOException ex) {
                     return ex.Message;
                 }
