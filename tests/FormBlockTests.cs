@@ -40,6 +40,15 @@ namespace SyvoLor.Cms.Tests {
 
             browser.Get("Default.aspx?DocID=2");
             Assert.Contains("location.href='/Default.aspx?DocID=1'", browser.Submit(Fields()));
+
+            // the visitor's copy goes to one address at most, and an address that can't be read still completes
+            foreach (string address in new[] { String.Format("{0}@a.example, {0}@b.example", token), "not an address" }) {
+                browser.Get("Default.aspx");
+                Dictionary<string, string> fields = Fields();
+                fields["cmsForms_Email"] = address;
+                Assert.Contains("Thank you, we will be in touch.", browser.Submit(fields));
+            }
+            Assert.Empty(Browser.Mails(String.Format("To: {0}@a.example, {0}@b.example", token)));
         }
 
         [Fact]

@@ -83,8 +83,8 @@ namespace SyvoLor.Cms.Display {
             }
             try {
                 SmtpClient client = new SmtpClient(ConfigurationManager.AppSettings["SmtpHost"], Int32.Parse(ConfigurationManager.AppSettings["SmtpPort"]));
-                client.Send(new MailMessage(from, to, subject, body.ToString()));
-            } catch (SmtpException ex) {
+                client.Send(new MailMessage(new MailAddress(from), new MailAddress(to)) { Subject = subject, Body = body.ToString() });
+            } catch (Exception ex) when (ex is SmtpException || ex is FormatException) {
                 LogError("The form could not be mailed.", String.Format("DocID {0} to {1}: {2}", docID, to, ex.Message), ex);
             }
         }
