@@ -29,7 +29,7 @@ namespace SyvoLor.Cms.Display {
             return mailFields;
         }
 
-        public static void ProcessFormServerEmail(XmlDocument formData, XmlNode block, string subject, int docID, int blockNumber) {
+        public static void ProcessFormServerEmail(XmlDocument formData, XmlNode block, string subject, int docID, int blockID) {
             XmlNode formEditor = block.SelectSingleNode("BlockData/Elements/FormEditor");
             string address = Element(formEditor, "EmailAddress");
             if (String.IsNullOrEmpty(address)) return;

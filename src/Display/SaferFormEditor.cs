@@ -115,7 +115,7 @@ namespace SyvoLor.Cms.Display {
             this.TransformBlockData(docID, formData, blockID, block, SaferFormEditor.DisplayState.Restart, transformXslName);
         }
 
-        private void ProcessCompletion(int docID, int blockNumber, XmlNode block, String userCN, string transformXslName) {
+        private void ProcessCompletion(int docID, int blockID, XmlNode block, String userCN, string transformXslName) {
             XmlDocument formData = new XmlDocument();
             string formDataXml = FormDataToXml(this.Page.Request.Form, block);
             formData.LoadXml(formDataXml);
@@ -130,14 +130,14 @@ namespace SyvoLor.Cms.Display {
                 string captchaRet = FormEditor.CaptchaValidation(docID, siteID, captchaDoc.SelectSingleNode("/Captcha"));
 
                 if (!String.IsNullOrEmpty(captchaRet)) {
-                    ProcessError(formData, captchaRet, block, docID, blockNumber, transformXslName);
+                    ProcessError(formData, captchaRet, block, docID, blockID, transformXslName);
                     return;
                 }
             }
 
             string uploadResult = ProcessFileUploads(formData, block.SelectSingleNode("BlockData/Elements/FormEditor/FolderURL"));
             if (!String.IsNullOrEmpty(uploadResult)) {
-                ProcessError(formData, uploadResult, block, docID, blockNumber, transformXslName);
+                ProcessError(formData, uploadResult, block, docID, blockID, transformXslName);
                 return;
             }
 
@@ -147,15 +147,15 @@ namespace SyvoLor.Cms.Display {
                 subject.AppendFormat("{0}{1}", (subject.Length == 0 ? "" : ","), child.InnerText);
             }
 
-            FormEditor.ProcessFormServerEmail(formData, block, subject.ToString(), docID, blockNumber);
+            FormEditor.ProcessFormServerEmail(formData, block, subject.ToString(), docID, blockID);
             FormEditor.ProcessClientEmail(formData, block, docID);
 
             // write the data to the database so it can be retrieved later
             try {
                 SiteBlockSupportService saveData = new SiteBlockSupportService();
-                saveData.WriteFormBlockData(StateData.ApplicationID, StateData.DocumentID, blockNumber, block.SelectSingleNode("BlockData/Elements/FormEditor/Name").InnerText, StateData.UserName, StateData.UserPassword, HttpContext.Current.Session.SessionID, HttpContext.Current.Request.UserHostAddress, formData.OuterXml);
+                saveData.WriteFormBlockData(StateData.ApplicationID, StateData.DocumentID, blockID, block.SelectSingleNode("BlockData/Elements/FormEditor/Name").InnerText, StateData.UserName, StateData.UserPassword, HttpContext.Current.Session.SessionID, HttpContext.Current.Request.UserHostAddress, formData.OuterXml);
             } catch (Exception) {
-                ProcessError(formData, "General error processing your data.  Please contact your web administrator", block, docID, blockNumber, transformXslName);
+                ProcessError(formData, "General error processing your data.  Please contact your web administrator", block, docID, blockID, transformXslName);
                 return;
             }
 
