@@ -92,7 +92,7 @@ namespace SyvoLor.Cms.Display {
                 styleSheet.Transform(blockDocument, argList, stringWriter);
                 _formattedData = stringWriter.ToString();
             } finally {
-                if (stringWriter != null) ((IDisposable)stringWriter).Dispose();
+                stringWriter.Dispose();
             }
         }
 
